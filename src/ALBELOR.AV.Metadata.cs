@@ -62,13 +62,10 @@ namespace ALBELOR.AV.Metadata
     /// </summary>
     public class IMUVectorConverter : JsonConverter
     {
-        /// <summary>
-        /// Writes no tokens, so serializing a vector with this converter produces invalid JSON. The
-        /// converter is meant for reading only.
-        /// </summary>
         public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer)
         {
-            // NOP
+            var vector = (IMUVector)value!;
+            serializer.Serialize(writer, new[] { vector.X, vector.Y, vector.Z });
         }
 
         public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)

@@ -23,6 +23,19 @@ namespace ALBELOR.AV.Metadata.Tests
         }
 
         [Fact]
+        public void WritesVectorsAsArraysThatReadBack()
+        {
+            var json = JsonConvert.SerializeObject(new IMUData { timestamp_ms = 2, gyro = new IMUVector { X = 1, Y = 2, Z = 3 } });
+
+            Assert.Contains("\"gyro\":[1.0,2.0,3.0]", json);
+            Assert.Contains("\"magn\":null", json);
+            var sample = JsonConvert.DeserializeObject<IMUData>(json);
+            Assert.Equal(2, sample.timestamp_ms);
+            Assert.Equal(new IMUVector { X = 1, Y = 2, Z = 3 }, sample.gyro);
+            Assert.Null(sample.magn);
+        }
+
+        [Fact]
         public void MagnitudeIsKeptOutOfJson()
         {
             Assert.Equal("{\"X\":3.0,\"Y\":4.0,\"Z\":0.0}", JsonConvert.SerializeObject(new IMUVector { X = 3, Y = 4 }));
