@@ -30,9 +30,9 @@ namespace ALBELOR.AV.Metadata
         private const string LibName = "metaparse";
 
         [DllImport(LibName, EntryPoint = "parsebuffer", ExactSpelling = true)]
-        internal static extern unsafe int parsebuffer(byte* __buffer_native, int __len_native, IntPtr __cb_native, ParseFlags __flags_native);
+        internal static extern unsafe int parsebuffer(byte* buffer, int len, IntPtr cb, ParseFlags flags);
         [DllImport(LibName, EntryPoint = "parsefile", ExactSpelling = true)]
-        internal static extern unsafe int parsefile(byte* __pathPtr_native, int __pathLen_native, IntPtr __cb_native, ParseFlags __flags_native);
+        internal static extern unsafe int parsefile(byte* pathPtr, int pathLen, IntPtr cb, ParseFlags flags);
     }
 
     /// <summary>
@@ -56,7 +56,7 @@ namespace ALBELOR.AV.Metadata
     }
 
     /// <summary>
-    /// IMUVectorConvert converts the IMUVector to JSON array format instead of obj.
+    /// IMUVectorConverter converts the IMUVector to JSON array format instead of obj.
     /// The structure of the array is as follows:
     /// [x,y,z:double]
     /// </summary>

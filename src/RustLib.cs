@@ -6,7 +6,7 @@ namespace ALBELOR.AV.Metadata;
 public class RustLib
 {
 	[DllImport("rustlib", EntryPoint = "parse", ExactSpelling = true)]
-	internal unsafe static extern int ParseNative(byte* __bytes_native, int __len_native, nint __cb_native, ParseFlags __flags_native);
+	internal unsafe static extern int ParseNative(byte* bytes, int len, nint cb, ParseFlags flags);
 
 	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 	public unsafe delegate void BufferCallback(byte* ptr, int len, ParseFlags flag);
